@@ -139,7 +139,7 @@ namespace MDPFieldTester
 		[DllImport("DakMDP.dll")]
 		private static extern int dakmdpV15SendRTD(int nPort, int nDriver, string szData);
 		[DllImport("DakMDP.dll")]
-		private static extern int dakmdpConvertMdpToRtdTennis(byte[] szMdpBuffer, out byte[] szRtdBuffer, int nRtdBuffSize);
+		private static extern int dakmdpConvertMdpToRtdTennis(byte[] szMdpBuffer, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)] out byte[] szRtdBuffer, int nRtdBuffSize);
 		[DllImport("DakMDP.dll")]
 		private static extern int dakmdpCreateLog(int nDoLogging);
 		[DllImport("DakMDP.dll")]

@@ -24,7 +24,7 @@ namespace SignUpdate
 
 			// Create a buffer and a reader for the latest AQI from the PCA
 			byte[] buffer = new byte[4];
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://aqi.pca.state.mn.us/aqiSign.cfm");
+			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("AQI_URL") ?? "http://aqi.pca.state.mn.us/aqiSign.cfm");
 			HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 			Stream inputStream = response.GetResponseStream();
 			
@@ -74,7 +74,7 @@ namespace SignUpdate
 
 			// Connect
 			Console.WriteLine("Opening tcp port");
-			string ip = "10.2.4.181";
+			string ip = Environment.GetEnvironmentVariable("SIGN_IP") ?? "10.2.4.181";
 			IPAddress addr = IPAddress.Parse(ip);
 			// The destination is registered before the port is opened, and the driver is only
 			// added once the port is open.
