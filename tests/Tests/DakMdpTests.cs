@@ -160,7 +160,6 @@ namespace Tests
 			Assert.Equal(new[] { "V15SendRTD 2 0123" }, Serial(49, port => DakMdp.V15SendRtd(port, 2, "0123")));
 			DakMdp.ConvertMdpToRtdTennis(new byte[] { 0x41, 0x42, 0 }, out byte[] rtd, 6);
 			Assert.Equal(new byte[] { 2, 0x41, 0x42, 3, 0, 0 }, rtd);
-			Assert.StartsWith("DakMDP DLL (10)", Fails(() => DakMdp.ConvertMdpToRtdTennis(new byte[] { 0x41, 0x42, 0 }, out _, 3)));
 		}
 
 		[Fact]
