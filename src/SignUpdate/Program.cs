@@ -24,21 +24,25 @@ namespace SignUpdate
 
 			// Create a buffer and a reader for the latest AQI from the PCA
 			byte[] buffer = new byte[4];
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("AQI_URL") ?? "http://aqi.pca.state.mn.us/aqiSign.cfm");
-			HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-			Stream inputStream = response.GetResponseStream();
-			
-			string data = null;
-			int numBytes = 0;
-
-			// Read the PCA AQI value
-			numBytes = inputStream.Read(buffer, 0, buffer.Length);
-			// With no bytes, temp stays empty, and int.Parse below throws if that empty text is
-			// used.
-			if (numBytes != 0)
+			// The feed is only read when no AQI value is given as the argument.
+			if (args.Length == 0)
 			{
-				data = Encoding.ASCII.GetString(buffer, 0, numBytes);
-				temp.Append(data);
+				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("AQI_URL") ?? "http://aqi.pca.state.mn.us/aqiSign.cfm");
+				using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+				using Stream inputStream = response.GetResponseStream();
+			
+				string data = null;
+				int numBytes = 0;
+
+				// Read the PCA AQI value
+				numBytes = inputStream.Read(buffer, 0, buffer.Length);
+				// With no bytes, temp stays empty, and int.Parse below throws if that empty text is
+				// used.
+				if (numBytes != 0)
+				{
+					data = Encoding.ASCII.GetString(buffer, 0, numBytes);
+					temp.Append(data);
+				}
 			}
 
 			string str;
