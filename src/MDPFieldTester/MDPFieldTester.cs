@@ -376,7 +376,6 @@ namespace MDPFieldTester
 		/// </summary>
 		public static void SetMatrixString(int port, int driver, int column, DakMdpMatrixFont font, string text, DakMdpMatrixJustify justify)
 		{
-			char justChar = justifyChars[(int) justify];
 			int ret = dakmdpSetMatrixString(port, driver, column, (int) font, text, justifyChars[(int) justify]);
 			ErrorCodeToException(ret);
 		}
