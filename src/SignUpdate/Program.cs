@@ -31,17 +31,13 @@ namespace SignUpdate
 				using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 				using Stream inputStream = response.GetResponseStream();
 			
-				string data = null;
-				int numBytes = 0;
-
 				// Read the PCA AQI value
-				numBytes = inputStream.Read(buffer, 0, buffer.Length);
+				int numBytes = inputStream.Read(buffer, 0, buffer.Length);
 				// With no bytes, temp stays empty, and int.Parse below throws if that empty text is
 				// used.
 				if (numBytes != 0)
 				{
-					data = Encoding.ASCII.GetString(buffer, 0, numBytes);
-					temp.Append(data);
+					temp.Append(Encoding.ASCII.GetString(buffer, 0, numBytes));
 				}
 			}
 
@@ -92,7 +88,6 @@ namespace SignUpdate
 
 			// Send the message
 			int i = 0;
-			i = 0;
 			// The same string is sent six times, one second apart.
 			while (i < 6)
 			{
