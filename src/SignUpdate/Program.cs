@@ -20,7 +20,7 @@ namespace SignUpdate
 	{
 		static void Main(string[] args)
 		{
-			StringBuilder temp = new StringBuilder();
+			StringBuilder feedValue = new StringBuilder();
 
 			// Create a buffer and a reader for the latest AQI from the PCA
 			byte[] buffer = new byte[4];
@@ -33,11 +33,11 @@ namespace SignUpdate
 			
 				// Read the PCA AQI value
 				int numBytes = inputStream.Read(buffer, 0, buffer.Length);
-				// With no bytes, temp stays empty, and int.Parse below throws if that empty text is
-				// used.
+				// With no bytes, feedValue stays empty, and int.Parse below throws if that empty text
+				// is used.
 				if (numBytes != 0)
 				{
-					temp.Append(Encoding.ASCII.GetString(buffer, 0, numBytes));
+					feedValue.Append(Encoding.ASCII.GetString(buffer, 0, numBytes));
 				}
 			}
 
@@ -45,7 +45,7 @@ namespace SignUpdate
 			// A command-line argument takes precedence over the fetched value.
 			if (args.Length == 0)	// If no AQI value is inputted, get it from the PCA website
 			{
-				str = temp.ToString();
+				str = feedValue.ToString();
 				Console.WriteLine("No AQI set...Using value from http://aqi.pca.state.mn.us/aqiSign.cfm.");
 			}
 			else str = args[0];     // Otherwise, use the inputted value
@@ -53,18 +53,18 @@ namespace SignUpdate
 			// Format into an alpha code
 			string alpha="";
 			// Throws FormatException on non-numeric text, so no message is sent for bad input.
-			int test = int.Parse(str);
+			int aqi = int.Parse(str);
 			// Category bands are 0-50, 51-100, 101-150, 151-200 and 201-300. Negative values and
 			// values above 300 get "0".
-			if (test >= 0 && test < 51)
+			if (aqi >= 0 && aqi < 51)
 				alpha = "1";
-			else if (test >= 51 && test < 101)
+			else if (aqi >= 51 && aqi < 101)
 				alpha = "2";
-			else if (test >= 101 && test < 151)
+			else if (aqi >= 101 && aqi < 151)
 				alpha = "3";
-			else if (test >= 151 && test < 201)
+			else if (aqi >= 151 && aqi < 201)
 				alpha = "4";
-			else if (test >= 201 && test < 301)
+			else if (aqi >= 201 && aqi < 301)
 				alpha = "5";
 			else alpha = "0";
 			// The prefix is added to the original text, not the parsed number, e.g. "42" becomes
